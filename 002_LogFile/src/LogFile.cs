@@ -43,9 +43,8 @@ namespace LogFile
             NameFile = name;
             NameExtensionFile = extension;
             logs = new List<Log>();
-            // Stored as f times 1000 and counted down once per second, so f = 2 waits 2000
-            // seconds.
-            FrequencyTime = f * SECOND;
+            // Counted down once per second, so f = 2 waits 2 seconds.
+            FrequencyTime = f;
             timeout = null;
             nameNotDefined = false;
         }
@@ -168,8 +167,8 @@ namespace LogFile
                 logs = new List<Log>();
             }
             logs.Add(log);
-            // Only the first call creates the thread object.
-            if (this.timeout == null) this.timeout = new Thread(TimeOut);
+            // Only the first call creates and starts the thread.
+            if (this.timeout == null) (this.timeout = new Thread(TimeOut)).Start();
         }
 
         private void TimeOut() {

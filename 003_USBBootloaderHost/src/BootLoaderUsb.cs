@@ -262,6 +262,7 @@ namespace USBBootloaderHost
                 usb.usbConnection = usbVersion;
                 clearPanel();
                 usb.Dock = DockStyle.Fill;
+                panelPage.Controls.Add(usb);
             }
         }
         #region COUNTDOWN TIMER
@@ -416,6 +417,7 @@ namespace USBBootloaderHost
                         bootLd = bootLd ?? new BootloaderHelp();
                         button1.Enabled = true;
                         bootLd.Dock = DockStyle.Fill;
+                        panelPage.Controls.Add(bootLd);
                         waitReebot = false;
                         StatusDevice();
                         statusSystem = VERSION;
@@ -430,6 +432,7 @@ namespace USBBootloaderHost
                         bootLd = bootLd ?? new BootloaderHelp();
                         button1.Enabled = true;
                         bootLd.Dock = DockStyle.Fill;
+                        panelPage.Controls.Add(bootLd);
                     }
                 }
             }
@@ -440,6 +443,7 @@ namespace USBBootloaderHost
                 usb.usbConnection = usbVersion;
                 clearPanel();
                 usb.Dock = DockStyle.Fill;
+                panelPage.Controls.Add(usb);
                 // Serial mode with a stored file goes to manual COM selection. Otherwise the state
                 // goes back to IDLE.
                 statusSystem = File.Exists(FileName) && !usbVersion ? MANUAL : 0;
@@ -456,6 +460,7 @@ namespace USBBootloaderHost
                 button1.Text = "UPDATE";
                 Spgui.Top = 100;
                 Spgui.Left = 120;
+                panelPage.Controls.Add(Spgui);
                 // 2 is VERSION, so the next click takes the update branch.
                 statusSystem = 2;
             }
@@ -584,6 +589,7 @@ namespace USBBootloaderHost
                         usb.usbConnection = usbVersion;
                         clearPanel();
                         usb.Dock = DockStyle.Fill;
+                        panelPage.Controls.Add(usb);
                         // Back to IDLE, so the next NEXT click runs the device search again.
                         statusSystem = IDLE;
                         flagUpdate = false;
@@ -597,6 +603,7 @@ namespace USBBootloaderHost
                         clearPanel();
                         usb = usb ?? new UsbConnect();
                         usb.Dock = DockStyle.Fill;
+                        panelPage.Controls.Add(usb);
                     }
                 }
                 else
@@ -828,6 +835,7 @@ namespace USBBootloaderHost
                     clearPanel();
                     usb = usb ?? new UsbConnect();
                     usb.Dock = DockStyle.Fill;
+                    panelPage.Controls.Add(usb);
                 }
                 else
                 {
@@ -1084,6 +1092,7 @@ namespace USBBootloaderHost
                     TextAlign = ContentAlignment.MiddleCenter,
                 };
                 clearPanel();
+                panelPage.Controls.Add(lbl);
                 Application.DoEvents();
                 Thread.Sleep(4000);
                 lbl.Text = "Check that the device is on ON.";
@@ -1264,6 +1273,7 @@ namespace USBBootloaderHost
                                         bootLd = bootLd ?? new BootloaderHelp();
                                         button1.Enabled = true;
                                         bootLd.Dock = DockStyle.Fill;
+                                        panelPage.Controls.Add(bootLd);
                                         return true;
                                     }
                                     return true;
@@ -1278,6 +1288,7 @@ namespace USBBootloaderHost
                                     clearPanel();
                                     usb = usb ?? new UsbConnect();
                                     usb.Dock = DockStyle.Fill;
+                                    panelPage.Controls.Add(usb);
                                     found = 0;
                                 }
                             }
@@ -1330,6 +1341,7 @@ namespace USBBootloaderHost
                 Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleCenter,
             };
+            panelPage.Controls.Add(lbl);
             foreach (string p in ports)
             {
                 found = false;
@@ -1417,6 +1429,7 @@ namespace USBBootloaderHost
         {
             dis = dis ?? new Disconnected();
             dis.Dock = DockStyle.Fill;
+            panelPage.Controls.Add(dis);
         }
         #endregion
         #endregion
@@ -1503,6 +1516,7 @@ namespace USBBootloaderHost
                             Dock = DockStyle.Fill,
                             TextAlign = ContentAlignment.MiddleCenter,
                         };
+                        panelPage.Controls.Add(l);
                         return;
                     }
                     else if ((ReturnCodes.CYRET_ERR_DEVICE & ret) == ReturnCodes.CYRET_ERR_DEVICE)

@@ -6,7 +6,7 @@ using System.IO.Ports;
 
 namespace USBBootloaderHost
 {
-    public partial class SerialPort
+    public partial class R232
     {
         #region costant
         /// <summary>
@@ -48,7 +48,7 @@ namespace USBBootloaderHost
 
         public static System.IO.Ports.SerialPort portaCom;
         #endregion
-        public SerialPort()
+        public R232()
         {
             // These defaults apply when no port, baud rate or file name is supplied. The file is
             // looked up in the application directory.
@@ -56,7 +56,7 @@ namespace USBBootloaderHost
             BaudRate = 9600;
             FileName = @"aggiornamento.cyacd";
         }
-        public SerialPort(string port, Int32 baudrate, string fileName)
+        public R232(string port, Int32 baudrate, string fileName)
         {
             Port = port;
             BaudRate = baudrate;
@@ -120,38 +120,37 @@ namespace USBBootloaderHost
                             line = sr.ReadLine();//lette la prima riga
                             while ((line = sr.ReadLine()) != null)
                             {
-                                // Int64.Parse reads the fields as decimal digits, so a character
-                                // outside 0–9 throws FormatException. A line too short for these
-                                // offsets throws ArgumentOutOfRangeException. Both exceptions
-                                // leave through the finally block.
-                                strTempData = line.Substring(2, 2);
-                                HexArray = Int64.Parse(strTempData);
-                                strTempData = line.Substring(4, 2);
-                                string strTemp2 = line.Substring(6, 2);
-                                lngAux1 = Int64.Parse(strTempData);
-                                lngAux2 = Int64.Parse(strTemp2);
+                                // The fields are hex. A line too short for these offsets throws
+                                // ArgumentOutOfRangeException, which leaves through the finally
+                                // block.
+                                strTempData = line.Substring(1, 2);
+                                HexArray = Convert.ToInt64(strTempData, 16);
+                                strTempData = line.Substring(3, 2);
+                                string strTemp2 = line.Substring(5, 2);
+                                lngAux1 = Convert.ToInt64(strTempData, 16);
+                                lngAux2 = Convert.ToInt64(strTemp2, 16);
                                 // The row number is built from two fields, high byte first. "01"
                                 // then "02" gives (1 << 8) + 2 = 258.
                                 HexRow = (lngAux1 << 8) + lngAux2;
-                                strTempData = line.Substring(8, 2);
-                                string strTemp3 = line.Substring(10, 2);
-                                lngAux1 = Int64.Parse(strTempData);
-                                lngAux2 = Int64.Parse(strTemp3);
+                                strTempData = line.Substring(7, 2);
+                                string strTemp3 = line.Substring(9, 2);
+                                lngAux1 = Convert.ToInt64(strTempData, 16);
+                                lngAux2 = Convert.ToInt64(strTemp3, 16);
                                 lngRowLenght = (lngAux1 << 8) + lngAux2;
                                 // The integer division happens before the decimal cast, so
                                 // Math.Round has nothing left to round. A row length of 128 gives
                                 // 16, and a row length of 130 also gives 16.
                                 lngDataLenght = (Int64)(Math.Round((decimal)(lngRowLenght / 8), 0));
-                                strRowData = line.Substring(12, (Int32)lngRowLenght * 2);
+                                strRowData = line.Substring(11, (Int32)lngRowLenght * 2);
                                 strTempData = line.Substring((Int32)(line.Length - 2), 2);
-                                checkSumType = Int64.Parse(strTempData).ToString();
+                                checkSumType = Convert.ToInt64(strTempData, 16).ToString();
                                 lngSumOfData = 0;
-                                for (loopCounter = 1; loopCounter < strRowData.Length - 2; loopCounter = loopCounter + 4)
+                                for (loopCounter = 0; loopCounter < strRowData.Length - 2; loopCounter = loopCounter + 4)
                                 {
                                     strTempData = strRowData.Substring(loopCounter, 2);
                                     string strTemp1 = strRowData.Substring(loopCounter + 2, 2);
-                                    lngAux1 = Int64.Parse(strTempData);
-                                    lngAux2 = Int64.Parse(strTemp1);
+                                    lngAux1 = Convert.ToInt64(strTempData, 16);
+                                    lngAux2 = Convert.ToInt64(strTemp1, 16);
                                     lngSumOfData = lngSumOfData + lngAux1 + lngAux2;
                                 }
                                 // The row checksum is the low byte of the two's complement of the
@@ -171,10 +170,10 @@ namespace USBBootloaderHost
                                     chunkCounter = 1;
                                     do
                                     {
-                                        // Chunk n starts at character 2 × lngDataLenght × (n − 1)
-                                        // + 1. With lngDataLenght 16, chunk 1 starts at 1 and
-                                        // chunk 2 at 33, and each chunk is 32 characters long.
-                                        loopCounter2 = lngDataLenght * 2 * (chunkCounter - 1) + 1;
+                                        // Chunk n starts at character 2 × lngDataLenght × (n − 1).
+                                        // With lngDataLenght 16, chunk 1 starts at 0 and chunk 2
+                                        // at 32, and each chunk is 32 characters long.
+                                        loopCounter2 = lngDataLenght * 2 * (chunkCounter - 1);
                                         szTempSubstring = strRowData.Substring((Int32)(loopCounter2), ((Int32)lngDataLenght) * 2);
                                         if (SendDataCommand(szTempSubstring))
                                         {
@@ -185,7 +184,7 @@ namespace USBBootloaderHost
                                             errorCounter++;
                                         }
                                         Thread.Sleep(15);
-                                    } while (chunkCounter > 7 || errorCounter > 5);
+                                    } while (chunkCounter <= 7 && errorCounter <= 5);
 
                                     if (errorCounter > 5)
                                     {
@@ -199,14 +198,14 @@ namespace USBBootloaderHost
                                         // The chunk that follows the ones sent with SendData
                                         // travels inside the ProgramRow packet instead of in its
                                         // own packet.
-                                        loopCounter2 = lngDataLenght * 2 * (chunkCounter - 1) + 1;
+                                        loopCounter2 = lngDataLenght * 2 * (chunkCounter - 1);
                                         szTempSubstring = strRowData.Substring((Int32)(loopCounter2), ((Int32)lngDataLenght) * 2);
 
                                         ProgramRowCommand(HexArray, HexRow, szTempSubstring);
                                         Thread.Sleep(15); //15ms è il tempo che bisogna attendere dopo un Program Row Command
                                         if (VerifyRowCommand(HexArray, HexRow))
                                         {
-                                            if (rowCheckSum.Equals(lngAux3))
+                                            if (rowCheckSum == lngAux3)
                                             {
                                                 blnSentProgram = true;
                                             }
@@ -219,7 +218,7 @@ namespace USBBootloaderHost
                                             SyncBootloaderCommand();
                                         }
                                     }
-                                } while (blnSentProgram || myCounter > 3);
+                                } while (!blnSentProgram && myCounter <= 3);
                                 // When a row has had more than three attempts, the update ends
                                 // with false and the remaining lines are not read.
                                 if (myCounter > 3)
@@ -318,7 +317,7 @@ namespace USBBootloaderHost
             inizioPacchetto = false;
             pacchettoCompleto = false;
             elaborazioneDati = false;
-            long lngDataLenght = 3;
+            long lngDataLenght = 0;
             if (Connected())
             {
                 bootCommand = EXITBOOTLOADER;
@@ -496,11 +495,11 @@ namespace USBBootloaderHost
                 packet[5] = Convert.ToByte((flashRowNumber) & 0xFF);
                 packet[6] = Convert.ToByte((flashRowNumber >> 8) & 0xFF);
                 j = 7;
-                for (loopCounter5 = 1; loopCounter5 < lngDataLenght * 2; loopCounter5 = loopCounter5 + 4)
+                for (loopCounter5 = 0; loopCounter5 < lngDataLenght * 2; loopCounter5 = loopCounter5 + 4)
                 {
                     jStr = chunkData.Substring((int)(loopCounter5), 2);
-                    long lngAux = Int64.Parse(chunkData.Substring((int)(loopCounter5) + 2, 2));
-                    Int64.Parse(jStr);
+                    long lngAux = Convert.ToInt64(chunkData.Substring((int)(loopCounter5) + 2, 2), 16);
+                    packet[j] = Convert.ToByte(jStr, 16);
                     j++;
                     packet[j] = Convert.ToByte(lngAux);
                     j++;
@@ -512,7 +511,7 @@ namespace USBBootloaderHost
                 }
                 lngAux1 = ~lngSumOfData + 1;
                 packet[j] = Convert.ToByte(lngAux1 & 0xFF);
-                packet[j + 1] = Convert.ToByte(lngAux1 << 8 & 0xFF);
+                packet[j + 1] = Convert.ToByte(lngAux1 >> 8 & 0xFF);
                 packet[j + 2] = ETX;
                 for (j = 0; j < i; j++)
                 {
@@ -607,11 +606,12 @@ namespace USBBootloaderHost
                 packet[2] = Convert.ToByte(lngDataLenght & 0xFF);
                 packet[3] = Convert.ToByte(lngDataLenght << 8 & 0xFF);
                 j = 4;
-                for (loopCounter2 = 1; loopCounter2 < lngDataLenght * 2; loopCounter2 = loopCounter2 + 4)
+                for (loopCounter2 = 0; loopCounter2 < lngDataLenght * 2; loopCounter2 = loopCounter2 + 4)
                 {
                     string szAux1 = chunkData.Substring((Int32)(loopCounter2), 2);
-                    lngAux1 = Int64.Parse(chunkData.Substring((Int32)(loopCounter2) + 2, 2));
-                    Int64 lngAux2 = Int64.Parse(szAux1);
+                    lngAux1 = Convert.ToInt64(chunkData.Substring((Int32)(loopCounter2) + 2, 2), 16);
+                    Int64 lngAux2 = Convert.ToInt64(szAux1, 16);
+                    packet[j] = Convert.ToByte(lngAux2);
                     j++;
                     packet[j] = Convert.ToByte(lngAux1);
                     j++;
@@ -623,7 +623,7 @@ namespace USBBootloaderHost
                 }
                 lngAux1 = ~lngSumOfData + 1;
                 packet[j] = Convert.ToByte(lngAux1 & 0xFF);
-                packet[j + 1]= Convert.ToByte(lngAux1 << 8 & 0xFF);
+                packet[j + 1]= Convert.ToByte(lngAux1 >> 8 & 0xFF);
                 packet[j + 2] = ETX;
                 for (j = 0; j < i; j++)
                 {
@@ -771,9 +771,11 @@ namespace USBBootloaderHost
         Boolean Connected()
         {
             // portaCom is static, so the first instance that calls this fixes the port name and
-            // baud rate for every later instance. The port is created here but never opened, so
-            // IsOpen stays false until it is opened somewhere else.
+            // baud rate for every later instance. The port is created and opened here; one that
+            // cannot be opened stays closed.
             portaCom = portaCom ?? new System.IO.Ports.SerialPort(Port, BaudRate);
+            if (!portaCom.IsOpen)
+                Open();
             return portaCom.IsOpen;
         }
     }

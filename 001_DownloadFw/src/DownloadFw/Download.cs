@@ -45,6 +45,10 @@ namespace DownloadFw
             {
                 link_usb = data["PRT"]["LinkUSB"];
             }
+            if (!string.IsNullOrEmpty(data["PRT"]["LinkRS232"]))
+            {
+                link_rs232 = data["PRT"]["LinkRS232"];
+            }
             webClient.Dispose();
             #endregion
         }

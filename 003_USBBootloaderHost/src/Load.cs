@@ -1,0 +1,6 @@
+namespace USBBootloaderHost.Load_Bootloader
+{
+    public class Load
+    {
+    }
+}

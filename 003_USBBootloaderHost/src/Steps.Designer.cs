@@ -1,0 +1,34 @@
+namespace USBBootloaderHost
+{
+    partial class Steps
+    {
+        #region Codice generato da Progettazione componenti
+
+        private void InitializeComponent()
+        {
+            this.label1 = new System.Windows.Forms.Label();
+            this.SuspendLayout();
+            // 
+            // label1
+            // 
+            this.label1.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.label1.Font = new System.Drawing.Font("Microsoft Sans Serif", 14F);
+            this.label1.ForeColor = System.Drawing.Color.Gray;
+            this.label1.Name = "label1";
+            this.label1.Text = "1. Connect the power cable to the instrument.\r\n2. Connect the USB or the RS 232 cable.\r\n3. Click NEXT to update the firmware.";
+            this.label1.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            // 
+            // Steps
+            // 
+            this.BackColor = System.Drawing.Color.Transparent;
+            this.Controls.Add(this.label1);
+            this.Name = "Steps";
+            this.Size = new System.Drawing.Size(683, 191);
+            this.ResumeLayout(false);
+        }
+
+        #endregion
+
+        private System.Windows.Forms.Label label1;
+    }
+}
