@@ -78,12 +78,12 @@ namespace LogFile
             {
                 if (Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + @Path))
                 {
-                    File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile);
+                    File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                 }
                 else
                 {
                     Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @Path);
-                    File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile);
+                    File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                 }
 
                 // Retries once the file exists, with no cap on how often this can repeat.
@@ -97,12 +97,12 @@ namespace LogFile
                 {
                     if (Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + @Path))
                     {
-                        File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile);
+                        File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                     }
                     else
                     {
                         Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @Path);
-                        File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile);
+                        File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                     }
                 }
                 catch(Exception)
@@ -207,12 +207,12 @@ namespace LogFile
             {
                 if (Directory.Exists(Path))
                 {
-                    File.Create(Path + @"\" + NameFile + @"." + NameExtensionFile);
+                    File.Create(Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                 }
                 else
                 {
                     Directory.CreateDirectory(Path);
-                    File.Create(Path + @"\" + NameFile + @"." + NameExtensionFile);
+                    File.Create(Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                 }
                 using (StreamWriter sw = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile))
                 {

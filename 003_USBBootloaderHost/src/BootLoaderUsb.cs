@@ -272,11 +272,11 @@ namespace USBBootloaderHost
                 do
                 {
                     Thread.Sleep(1000);
-                    if (idle2)
+                    if (!idle2)
                         break;
                     timeOut -= 1000;
                 } while (timeOut > 0);
-                if (timeOut < 0)
+                if (timeOut <= 0)
                 {
                     MessageBox.Show("Impossibile comunicare con lo strumento RPM-3.");
                     CloseMe();

@@ -241,6 +241,7 @@ namespace USBBootloaderHost
                         ExitBootloaderCommand();
                         Disconnect();
                     }
+                    return true;
                 }
                 else
                 {
