@@ -22,9 +22,11 @@ namespace USBBootloaderHost.Load_Bootloader
         CYRET_ERR_COMM = 0x2000,
     }
 
-    public static class Bootloader_Utils
+    /// <summary>
+    /// The callbacks and their table, the same for both wrappers.
+    /// </summary>
+    public abstract class BootloaderCallbacks
     {
-        public const int CYRET_SUCCESS = 0;
         public delegate int OpenConnection_USB();
         public delegate int CloseConnection_USB();
         public delegate int ReadData_USB(IntPtr buffer, int size);
@@ -39,11 +41,15 @@ namespace USBBootloaderHost.Load_Bootloader
             public WriteData_USB WriteData;
             public int MaxTransferSize;
         }
+    }
+
+    public abstract class Bootloader_Utils : BootloaderCallbacks
+    {
+        public const int CYRET_SUCCESS = 0;
 
         public static int CyBtldr_Program(string file, byte[] securityKey, byte appId, ref CyBtldr_CommunicationsData comm, CyBtldr_ProgressUpdate update)
         {
-            return new BootloaderHost(comm.OpenConnection.Invoke, comm.CloseConnection.Invoke, comm.ReadData.Invoke, comm.WriteData.Invoke, comm.MaxTransferSize)
-                .Program(file, securityKey, update.Invoke);
+            return new BootloaderHost(comm).Program(file, securityKey, update);
         }
     }
 
@@ -55,25 +61,19 @@ namespace USBBootloaderHost.Load_Bootloader
             public Failure(ReturnCodes code) { Code = code; }
         }
 
-        readonly Func<int> open, close;
-        readonly Func<IntPtr, int, int> read, write;
-        readonly int maxTransferSize;
+        readonly BootloaderCallbacks.CyBtldr_CommunicationsData comm;
 
-        public BootloaderHost(Func<int> open, Func<int> close, Func<IntPtr, int, int> read, Func<IntPtr, int, int> write, int maxTransferSize)
+        public BootloaderHost(BootloaderCallbacks.CyBtldr_CommunicationsData comm)
         {
-            this.open = open;
-            this.close = close;
-            this.read = read;
-            this.write = write;
-            this.maxTransferSize = maxTransferSize;
+            this.comm = comm;
         }
 
-        public int Program(string file, byte[] securityKey, Action<byte, ushort> update)
+        public int Program(string file, byte[] securityKey, BootloaderCallbacks.CyBtldr_ProgressUpdate update)
         {
             string[] lines = File.ReadAllLines(file);
             try
             {
-                if (open() != 0)
+                if (comm.OpenConnection() != 0)
                     return (int)ReturnCodes.CYRET_ERR_COMM;
                 byte[] reply = Send(0x38, securityKey == null ? new byte[0] : securityKey.Take(6).ToArray(), 8);
                 if (reply[1] != 0)
@@ -86,9 +86,9 @@ namespace USBBootloaderHost.Load_Bootloader
                     byte[] row = { record[0], record[2], record[1] };
                     byte[] data = record.Skip(5).Take((record[3] << 8) + record[4]).ToArray();
                     int sent = 0;
-                    while (data.Length - sent > maxTransferSize - 10)
+                    while (data.Length - sent > comm.MaxTransferSize - 10)
                     {
-                        int size = Math.Min(maxTransferSize - 7, data.Length - sent);
+                        int size = Math.Min(comm.MaxTransferSize - 7, data.Length - sent);
                         Command(0x37, data.Skip(sent).Take(size).ToArray(), 0);
                         sent += size;
                     }
@@ -108,7 +108,7 @@ namespace USBBootloaderHost.Load_Bootloader
             }
             finally
             {
-                close();
+                comm.CloseConnection();
             }
         }
 
@@ -129,11 +129,11 @@ namespace USBBootloaderHost.Load_Bootloader
             try
             {
                 Marshal.Copy(packet, 0, buffer, packet.Length);
-                if (write(buffer, packet.Length) != 0)
+                if (comm.WriteData(buffer, packet.Length) != 0)
                     throw new Failure(ReturnCodes.CYRET_ERR_COMM);
                 if (replyData < 0)
                     return null;
-                if (read(buffer, reply.Length) != 0)
+                if (comm.ReadData(buffer, reply.Length) != 0)
                     throw new Failure(ReturnCodes.CYRET_ERR_COMM);
                 Marshal.Copy(buffer, reply, 0, reply.Length);
                 return reply;
@@ -150,27 +150,11 @@ namespace UARTBootloaderHost
 {
     using USBBootloaderHost.Load_Bootloader;
 
-    public static class Bootload_Utils_Rs_232
+    public abstract class Bootload_Utils_Rs_232 : BootloaderCallbacks
     {
-        public delegate int OpenConnection_USB();
-        public delegate int CloseConnection_USB();
-        public delegate int ReadData_USB(IntPtr buffer, int size);
-        public delegate int WriteData_USB(IntPtr buffer, int size);
-        public delegate void CyBtldr_ProgressUpdate(byte arrayID, ushort rowNum);
-
-        public struct CyBtldr_CommunicationsData
-        {
-            public OpenConnection_USB OpenConnection;
-            public CloseConnection_USB CloseConnection;
-            public ReadData_USB ReadData;
-            public WriteData_USB WriteData;
-            public int MaxTransferSize;
-        }
-
         public static int CyBtldr_Program(string file, ref CyBtldr_CommunicationsData comm, CyBtldr_ProgressUpdate update)
         {
-            return new BootloaderHost(comm.OpenConnection.Invoke, comm.CloseConnection.Invoke, comm.ReadData.Invoke, comm.WriteData.Invoke, comm.MaxTransferSize)
-                .Program(file, null, update.Invoke);
+            return new BootloaderHost(comm).Program(file, null, update);
         }
     }
 }
