@@ -62,14 +62,30 @@ namespace Tests
             }
         }
 
+        /// <summary>Runs f on the UI thread, waiting while the loop starts again after an exit.</summary>
         public static T Run<T>(Func<T> f)
         {
-            return (T)Host().Invoke(f);
+            for (int i = 0; ; i++)
+            {
+                Form current = Host();
+                try
+                {
+                    return (T)current.Invoke(f);
+                }
+                catch (InvalidOperationException) when (!current.IsHandleCreated && i < 100)
+                {
+                    Thread.Sleep(100);
+                }
+            }
         }
 
         public static void Run(Action a)
         {
-            Host().Invoke(a);
+            Run<object>(() =>
+            {
+                a();
+                return null;
+            });
         }
 
         /// <summary>Runs a on the UI thread without waiting, for a step that blocks it.</summary>
@@ -92,8 +108,6 @@ namespace Tests
         public static void WaitForExit()
         {
             Assert.True(ready.WaitOne(10000));
-            Thread.Sleep(1000);
-            ready.Reset();
         }
 
         public static T Field<T>(object o, string name)
@@ -121,10 +135,13 @@ namespace Tests
 
         public const string DEVICE = "SiliconId=0A0B0C0D\nSiliconRev=01";
 
-        /// <summary>The rows of a .cyacd file, without its header.</summary>
-        public static string[] Rows(string cyacd)
+        /// <summary>
+        /// Whether the device stand-in wrote exactly the firmware's rows (the serial line's device
+        /// writes them from its own process, after the wizard is done).
+        /// </summary>
+        public static bool Holds(string rows, string firmware)
         {
-            return File.ReadAllLines(cyacd).Skip(1).ToArray();
+            return File.Exists(rows) && File.ReadAllLines(rows).SequenceEqual(File.ReadAllLines(firmware).Skip(1));
         }
 
         public static int FreePort()

@@ -17,7 +17,7 @@ namespace Tests
             File.Copy(Path.Combine(Ui.Sample, "DOWNLOAD/RPM3_rs232.cyacd"), Path.Combine(Ui.Folder, "r232.cyacd"), true);
             using (new SerialLine(port, Ui.DEVICE + "\nRows=" + rows))
                 Assert.True(new R232(port, 9600, "r232.cyacd").SendData());
-            Assert.Equal(Ui.Rows(Path.Combine(Ui.Folder, "r232.cyacd")), File.ReadAllLines(rows));
+            Ui.WaitFor(() => Ui.Holds(rows, Path.Combine(Ui.Folder, "r232.cyacd")), 10);
         }
 
         [Fact]

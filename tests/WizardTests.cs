@@ -53,7 +53,7 @@ namespace Tests
             Assert.Equal("Update completed", Header(form));
             Assert.Equal("&Close", Ui.Run(() => Ui.Field<Button>(form, "button2").Text));
             Assert.Equal(100, Ui.Run(() => Ui.Field<Avvertenze>(form, "avv").progressBar1.Value));
-            Assert.Equal(Ui.Rows(firmware), File.ReadAllLines(rows));
+            Ui.WaitFor(() => Ui.Holds(rows, firmware), 10);
             Assert.False(File.Exists(Ui.Stored));
         }
 
