@@ -153,7 +153,7 @@ namespace Tests
             return port;
         }
 
-        public static Process Start(string file, string arguments)
+        public static Process Launch(string file, string arguments)
         {
             return Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
         }
@@ -167,7 +167,7 @@ namespace Tests
         public UpdateServer(string folder)
         {
             int port = Ui.FreePort();
-            process = Ui.Start("python3", string.Format("\"{0}\" \"{1}\" {2}", Path.Combine(Ui.Repo, "stubs/update-server/server.py"), folder, port));
+            process = Ui.Launch("python3", string.Format("\"{0}\" \"{1}\" {2}", Path.Combine(Ui.Repo, "stubs/update-server/server.py"), folder, port));
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
             for (int i = 0; i < 100; i++)
             {
@@ -214,10 +214,10 @@ namespace Tests
             string end = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             string settingsFile = end + ".settings";
             File.WriteAllText(settingsFile, settings);
-            socat = Ui.Start("socat", string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", port, end));
+            socat = Ui.Launch("socat", string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", port, end));
             for (int i = 0; i < 50 && !(File.Exists(port) && File.Exists(end)); i++)
                 Thread.Sleep(100);
-            line = Ui.Start("mono", string.Format("\"{0}\" {1} {2}", Path.Combine(Ui.Folder, "SerialLine.exe"), end, settingsFile));
+            line = Ui.Launch("mono", string.Format("\"{0}\" {1} {2}", Path.Combine(Ui.Folder, "SerialLine.exe"), end, settingsFile));
             Thread.Sleep(1000);
         }
 
