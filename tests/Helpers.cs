@@ -110,6 +110,30 @@ namespace Tests
             Assert.True(ready.WaitOne(10000));
         }
 
+        /// <summary>
+        /// Waits for the message box that shows text, on whichever thread it runs, and closes it;
+        /// the UI thread may be busy meanwhile.
+        /// </summary>
+        public static void CloseMessage(string text, int seconds)
+        {
+            FieldInfo message = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic).GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            Stopwatch watch = Stopwatch.StartNew();
+            Form box = null;
+            while (box == null)
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out");
+                Thread.Sleep(100);
+                try
+                {
+                    box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => message.DeclaringType.IsInstanceOfType(f) && (string)message.GetValue(f) == text);
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
+            box.BeginInvoke(new Action(box.Close));
+        }
+
         public static T Field<T>(object o, string name)
         {
             return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);

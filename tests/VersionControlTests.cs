@@ -25,7 +25,15 @@ namespace Tests
             File.AppendAllText(Path.Combine(corrupted, "prt/RPM3.cyacd"), ":00");
             Directory.Delete(Ui.Upgrade, true);
             using (new UpdateServer(corrupted))
+            {
                 Assert.Equal("", ver.DownloadFile(null));
+                // The wizard stops there and gives ABORT back.
+                BootLoaderUsb form = WizardTests.Open(true);
+                Ui.Start(() => form.AggiornaFw());
+                Ui.CloseMessage("FW corrupted.", 30);
+                Ui.WaitFor(() => Ui.Field<Button>(form, "button2").Enabled, 10);
+                WizardTests.Close(form);
+            }
             Assert.True(Directory.Exists(Ui.Upgrade));
         }
 

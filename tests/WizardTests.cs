@@ -13,7 +13,7 @@ namespace Tests
     {
         const Keys SPECIAL = Keys.Control | Keys.Alt | Keys.Shift;
 
-        static BootLoaderUsb Open(bool usb)
+        internal static BootLoaderUsb Open(bool usb)
         {
             return Ui.Run(() =>
             {
@@ -24,7 +24,7 @@ namespace Tests
         }
 
         /// <summary>Closes the form; its USB handlers, which the stand-in keeps, stop answering.</summary>
-        static void Close(BootLoaderUsb form)
+        internal static void Close(BootLoaderUsb form)
         {
             Ui.Run(() =>
             {
@@ -74,6 +74,8 @@ namespace Tests
                 Assert.Equal("&NEXT", Ui.Run(() => Ui.Field<Button>(form, "button1").Text));
                 Close(form);
             }
+            // An assembly that is neither found nor embedded stays not found.
+            Assert.Throws<FileNotFoundException>(() => Assembly.Load("USBBootloaderHost.resources, Culture=it"));
         }
 
         [Fact]
@@ -107,20 +109,29 @@ namespace Tests
         }
 
         [Fact]
-        public void DeviceOfAnotherSiliconKeepsTheFile()
+        public void DevicesThatRefuseKeepTheFile()
         {
             Ui.CleanUpgrade();
             File.Copy(Path.Combine(Ui.Sample, "DOWNLOAD/RPM3_usb.cyacd"), Ui.Stored);
-            Ui.Device("SiliconId=0A0B0C0E\nSiliconRev=01");
+            Ui.Device(Ui.DEVICE + "\nKey=000000000001");
             BootLoaderUsb form = Open(true);
+            Ui.Start(() => form.AggiornaFw());
+            Ui.CloseMessage("Error 2821: Wrong S.K.", 30);
+            Ui.WaitFor(() => Ui.Field<Button>(form, "button2").Enabled, 10);
+            Assert.True(File.Exists(Ui.Stored));
+            Assert.NotEqual("Update completed", Header(form));
+            Close(form);
+
+            Ui.Device("SiliconId=0A0B0C0E\nSiliconRev=01");
+            form = Open(true);
             Ui.Run(() => form.AggiornaFw());
+            form.semaphore = false;
             Assert.True(form.idle2);
             Assert.True(File.Exists(Ui.Stored));
             Assert.False(File.Exists(Path.Combine(Ui.Folder, "device-rows")));
             Assert.NotEqual("Update completed", Header(form));
-            // The device comes back before the countdown ends, so no message closes the test run.
-            form.idle2 = false;
-            Close(form);
+            Ui.CloseMessage("Impossibile comunicare con lo strumento RPM-3.", 40);
+            Ui.WaitForExit();
         }
 
         [Fact]
@@ -138,6 +149,14 @@ namespace Tests
                 Completed(form, firmware, rows);
                 Close(form);
             }
+
+            // With no line the wizard retries, then gives up and exits.
+            File.Copy(firmware, Ui.Stored);
+            BootLoaderUsb alone = Open(false);
+            Ui.Start(() => alone.AggiornaFw());
+            Ui.CloseMessage("Wait finished.\n\nRestart the wizard.", 120);
+            Ui.WaitForExit();
+            alone.semaphore = false;
         }
 
         [Fact]
@@ -174,8 +193,7 @@ namespace Tests
             if (Directory.Exists(Ui.Upgrade))
                 Directory.Delete(Ui.Upgrade, true);
             Ui.Start(() => Key(form, SPECIAL | Keys.F));
-            Ui.WaitFor(() => Application.OpenForms.OfType<Form>().Any(f => f.Text == "Attenzione"), 10);
-            Ui.Run(() => Application.OpenForms.OfType<Form>().First(f => f.Text == "Attenzione").Close());
+            Ui.CloseMessage("Spiacente Upgrade non presente.", 10);
             Close(form);
         }
     }

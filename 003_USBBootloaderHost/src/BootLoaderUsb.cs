@@ -128,12 +128,15 @@ namespace USBBootloaderHost
         {
             InitializeComponent();
             // Assemblies that fail normal loading are taken from the manifest resources. A
-            // resource matches when its name ends with "<simple name>.dll".
+            // resource matches when its name ends with "<simple name>.dll"; with none, the
+            // assembly stays not found.
             AppDomain.CurrentDomain.AssemblyResolve += (object sender, ResolveEventArgs args) =>
             {
                 string dllName = new AssemblyName(args.Name).Name + ".dll";
                 var resources = GetType().Assembly.GetManifestResourceNames();
                 var res = Array.Find(resources, element => element.EndsWith(dllName));
+                if (res == null)
+                    return null;
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
                 {
                     Byte[] assemblyData = new Byte[stream.Length];
@@ -291,7 +294,7 @@ namespace USBBootloaderHost
         //Method Utile
         private void clearPanel()
         {
-            foreach (Control c in panelPage.Controls.OfType<Control>())
+            foreach (Control c in panelPage.Controls.OfType<Control>().ToList())
                 panelPage.Controls.Remove(c);
         }
         #endregion Clear Panel
@@ -567,11 +570,13 @@ namespace USBBootloaderHost
             Cursor.Current = WaitCursor;
             button2.Enabled = false;
             // An empty path from DownloadFile stops the update before anything is sent to the
-            // instrument.
+            // instrument, and gives ABORT back.
             FileName = new VersionControl().DownloadFile(fileSelezionato);
             if (string.IsNullOrEmpty(FileName))
             {
-                throw new UnauthorizedAccessException("FW corrupted.");
+                MessageBox.Show("FW corrupted.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                button2.Enabled = true;
+                return;
             }
 
             // rpm3 is set when the instrument was identified through LibMctcNet before this call.
@@ -648,8 +653,7 @@ namespace USBBootloaderHost
     ClientSize.Height / 2 - avv.Size.Height);
                     avv.Anchor = AnchorStyles.None;
                     Application.DoEvents();
-                    loader();
-                    if (!idle2)
+                    if (loader() && !idle2)
                     {
                         statusSystem = END;
                         waitReebot = true;
@@ -764,8 +768,9 @@ namespace USBBootloaderHost
                     int _in = UARTBootloaderHost.Bootload_Utils_Rs_232.CyBtldr_Program(Chosen_File_Cyacd, ref comm_data_rs_232, progressUpdate);
                     // OpenConnection, ReadData and WriteData return 0x2000 on a serial failure.
                     // Both failure branches close the port, start the watchdog worker if it is
-                    // idle, and call UpdateRpm again. The recursion ends when programming succeeds
-                    // or the worker closes the wizard.
+                    // idle, and queue UpdateRpm again on the form's message loop, so the form still
+                    // answers between attempts. The retries end when programming succeeds or the
+                    // worker has counted its 10 periods and closes the wizard.
                     if (_in.Equals(0x2000))
                     {
                         //Open port Error NOT CONNECT RS232
@@ -784,7 +789,8 @@ namespace USBBootloaderHost
 
                         }
                         avv.label1.Text = "Do not disconnect the particle analyzer.";
-                        UpdateRpm();
+                        if (numberProg < 10)
+                            BeginInvoke(new MethodInvoker(() => UpdateRpm()));
                     }
                     else if(!_in.Equals(0))
                     {
@@ -801,7 +807,8 @@ namespace USBBootloaderHost
 
                         }
                         avv.label1.Text = "Do not disconnect the particle analyzer.";
-                        UpdateRpm();
+                        if (numberProg < 10)
+                            BeginInvoke(new MethodInvoker(() => UpdateRpm()));
                     }
                     else if (!idle2)
                     {
@@ -1439,9 +1446,9 @@ namespace USBBootloaderHost
 
         /// <summary>
         /// Programs the instrument over the bootloader HID device using the comm_data callbacks.
-        /// Progress is reported through ProgressUpdate.
+        /// Progress is reported through ProgressUpdate. True only when programming succeeded.
         /// </summary>
-        void loader()
+        bool loader()
         {
             ReturnCodes ret;
             byte typeLog;
@@ -1517,7 +1524,7 @@ namespace USBBootloaderHost
                             TextAlign = ContentAlignment.MiddleCenter,
                         };
                         panelPage.Controls.Add(l);
-                        return;
+                        return true;
                     }
                     else if ((ReturnCodes.CYRET_ERR_DEVICE & ret) == ReturnCodes.CYRET_ERR_DEVICE)
                     {
@@ -1529,7 +1536,7 @@ namespace USBBootloaderHost
                             idle2 = true;
                             timeOut = 30000;
                             CountDownRpm(); //start countdown...
-                            return;
+                            return false;
                         }
                     }
                     else if ((ReturnCodes.CYRET_ERR_LENGTH & ret) == ReturnCodes.CYRET_ERR_LENGTH)
@@ -1537,19 +1544,20 @@ namespace USBBootloaderHost
                         // Return codes are bit flags, so this test and the device-error test above
                         // match any result carrying that bit, even combined with others.
                         MessageBox.Show("Error 2821: Wrong S.K.");
-                        return;
+                        return false;
                     }
                 }
                 else
                 {
                     label1.Text = "DEVICE NOT FOUND.";
-                    return;
+                    return false;
                 }
             }
             else
             {
                 throw new Exception("ERROR 1289BLU: File not found.");
             }
+            return false;
         }
 
         public void ProgressUpdate(byte arrayID, UInt16 rowNum)
@@ -1760,6 +1768,7 @@ namespace USBBootloaderHost
                         }
                         catch (Exception)
                         {
+                            throw;
                         }
                         ConnectionStatus = true;
 

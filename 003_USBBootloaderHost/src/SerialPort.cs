@@ -14,6 +14,8 @@ namespace USBBootloaderHost
         /// </summary>
         const Int32 VERIFYCHECKSUM = 49;
         const Int32 GETFLASHSIZE = 50;
+        const Int32 ERASEROW = 52;
+        const Int32 SYNCBOOTLOADER = 53;
         const Int32 SENDDATA = 55;
         const Int32 ENTERBOOTLOADER = 56;
         const Int32 PROGRAMROW = 57;
@@ -369,11 +371,11 @@ namespace USBBootloaderHost
             long lngDataLenght = 3;
             if (Connected())
             {
-                bootCommand = VERIFYROW;
+                bootCommand = ERASEROW;
                 i = 10;
                 packet = new byte[i];
                 packet[0] = STX;
-                packet[1] = VERIFYROW;
+                packet[1] = ERASEROW;
                 packet[2] = Convert.ToByte(lngDataLenght & 0xFF);
                 packet[3] = Convert.ToByte((lngDataLenght >> 8) & 0xFF);
                 packet[4] = Convert.ToByte(flashArrayID);
@@ -546,11 +548,11 @@ namespace USBBootloaderHost
             long lngDataLenght = 0;
             if (Connected())
             {
-                bootCommand = EXITBOOTLOADER;
+                bootCommand = SYNCBOOTLOADER;
                 i = 7;
                 packet = new byte[i];
                 packet[0] = STX;
-                packet[1] = EXITBOOTLOADER;
+                packet[1] = SYNCBOOTLOADER;
                 packet[2] = Convert.ToByte(lngDataLenght & 0xFF);
                 packet[3] = Convert.ToByte((lngDataLenght >> 8) & 0xFF);
                 lngSumOfData = 0;
