@@ -22,11 +22,13 @@ namespace Tests
         public void UpdateIniFirmwareIsSavedForEitherPort()
         {
             string path = Temp();
+            File.WriteAllText(Path.Combine(path, "notes.txt"), "kept");
             using (new UpdateServer(Ui.Sample))
             {
                 Download download = new Download();
                 download.SetDownloadPath(path);
                 Assert.True(download.DownloadFile(Download.USB));
+                Assert.True(File.Exists(Path.Combine(path, "notes.txt")));
                 Assert.Equal(File.ReadAllText(Path.Combine(Ui.Sample, "DOWNLOAD/RPM3_usb.cyacd")), File.ReadAllText(Path.Combine(path, "RPM3_usb.cyacd")));
                 Assert.True(download.DownloadFile(Download.RS_232));
                 Assert.Equal(File.ReadAllText(Path.Combine(Ui.Sample, "DOWNLOAD/RPM3_rs232.cyacd")), File.ReadAllText(Path.Combine(path, "RPM3_rs232.cyacd")));
@@ -48,12 +50,17 @@ namespace Tests
                 download.SetDownloadPath(path);
                 Assert.True(download.DownloadFile());
                 Assert.Equal(File.ReadAllText(Path.Combine(Ui.Sample, "prt/RPM3.cyacd")), File.ReadAllText(Path.Combine(path, "RPM3.cyacd")));
+                download.SetDownloadPath(Path.Combine(path, "missing"));
+                Assert.False(download.DownloadFile());
             }
 
             string wrongSign = UpdateServer.Copy();
             File.WriteAllText(Path.Combine(wrongSign, "prt/sign.dat"), "1234ABCD");
             using (new UpdateServer(wrongSign))
-                Assert.Null(new Download(new Uri(LIST)).GetPrtList());
+            {
+                Assert.Empty(new Download(new Uri(LIST)).GetPrtList());
+                Assert.True(new Download().DownloadFile());
+            }
 
             string corrupted = UpdateServer.Copy();
             File.AppendAllText(Path.Combine(corrupted, "prt/RPM3.cyacd"), ":00");

@@ -67,9 +67,9 @@ namespace USBBootloaderHost
             {
                 Download download = new Download(new Uri(LISTA_FW));
                 download.SetDownloadPath(upgrade);
-                download.DownloadFile();
+                bool downloaded = download.DownloadFile();
                 string file = upgrade + @"\" + download.GetPrtList()[0].LinkUsb.Split('/').Last();
-                if (File.Exists(file))
+                if (downloaded && File.Exists(file))
                     return file;
             }
             catch (Exception)

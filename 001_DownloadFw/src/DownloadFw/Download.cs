@@ -30,7 +30,7 @@ namespace DownloadFw
 
         private string download_path;
         private WebClient webClient;
-        private List<Prt> ParAna;
+        private List<Prt> ParAna = new List<Prt>();
 
         public Download()
         {
@@ -188,6 +188,7 @@ namespace DownloadFw
 
         public bool DownloadFile()
         {
+            bool bRet = true;
             object[] obj = null;
             webClient = webClient ?? new WebClient();
             RemoveMoreFileCyacd();
@@ -214,13 +215,13 @@ namespace DownloadFw
                     }
                     catch(Exception){
                       //error
-                      
+                      bRet = false;
                     }
 
                 }
             }
 
-            return true;
+            return bRet;
         }
 
 
@@ -287,7 +288,7 @@ namespace DownloadFw
                 DirectoryInfo dir = new DirectoryInfo(download_path);
                 foreach (FileInfo f in dir.GetFiles())
                 {
-                    if (!f.Name.Contains(AGGIORNAMENTO))
+                    if (!f.Name.Contains(AGGIORNAMENTO) && f.Name.EndsWith(CYACD_EXTENSION))
                         File.Delete(dir.FullName + @"\" + f.Name);
                 }
             }
