@@ -105,7 +105,7 @@ namespace Tests
             Assert.Equal("m [WARNING]", log.GetMessage());
             log.SetSection("USB");
             log.SetMessage("m", 7);
-            Assert.Equal(log.GetToDay().ToString("(dd/MM/yy hh:mm:ss)") + " [USB]: m [ERRORE]", log.GetLog());
+            Assert.Equal(log.GetToDay().ToString("(dd/MM/yy HH:mm:ss)") + " [USB]: m [ERRORE]", log.GetLog());
         }
 
         [Fact]

@@ -79,7 +79,7 @@ namespace LogFile
         public string GetLog()
         {
             // A null section or message joins in as empty text.
-            return ToDay.ToString("(dd/MM/yy hh:mm:ss)") + " [" + Section + "]: " + Message;
+            return ToDay.ToString("(dd/MM/yy HH:mm:ss)") + " [" + Section + "]: " + Message;
         }
     }
 }

@@ -28,7 +28,7 @@ namespace LogFile
         {
             Path = @".";
             NameFile = @"log";
-            NameExtensionFile = @".log";
+            NameExtensionFile = @"log";
             logs = new List<Log>();
             // TimeOut subtracts one per second, so this value counts seconds and 3600 waits about
             // an hour.
