@@ -46,8 +46,8 @@ namespace USBBootloaderHost
         private R232 r232 = null;
         private int statusSystem = -1;
         /// <summary>
-        /// Counts 5 s periods of serial failure, and also gates the panel rebuild and the
-        /// LibMctcNet.destroy call in UpdateRpm.
+        /// Counts 5 s periods of serial failure, and also gates the panel rebuild, the
+        /// LibMctcNet.destroy call and the serial retries in UpdateRpm.
         /// </summary>
         private int numberProg = 0;
         private const ushort ID = 1;
