@@ -96,9 +96,9 @@ namespace DownloadFw
                 //Decifro il contenuto del DAT che dovrebbe contenere il Json della lista PRT
                 string jsonPrtFromDat = new string(decript.CriptaDecripta(dataDecifrato.ToCharArray(), pw.ToCharArray()));
                 //Calcolo la fima del Json, per verificare l'autenticità del contenuto DAT
-                string dataJsonCrc32 = (string)CriptareCrc32(jsonPrtFromDat);
+                string dataJsonCrc32 = CriptareCrc32(jsonPrtFromDat);
                 //Controllo la firma del Json con la firma ricevuta
-                if ((string)dataJsonCrc32 == sign)
+                if (dataJsonCrc32 == sign)
                 {
                     parAna = JsonConvert.DeserializeObject<List<Prt>>(jsonPrtFromDat);
 
@@ -129,8 +129,8 @@ namespace DownloadFw
                 {
                     dataDecifrato = file;
                 }
-                string dataCrc32 = (string)CriptareCrc32(dataDecifrato);
-                bRet = (string)dataCrc32 == sign;
+                string dataCrc32 = CriptareCrc32(dataDecifrato);
+                bRet = dataCrc32 == sign;
             }
             catch
             {
@@ -143,23 +143,15 @@ namespace DownloadFw
 
 
         #region Metodi sia Ana che Ptr
-        private object CriptareCrc32(object v)
+        private string CriptareCrc32(string v)
         {
-            string crc32 = "";
-            try
+            byte[] dataToCheckByte = Encoding.UTF8.GetBytes(v);
+            byte[] dataRisultantByte = new byte[dataToCheckByte.Length + 4];
+            dataToCheckByte.CopyTo(dataRisultantByte, 0);
+            string crc32 = Crc32Algorithm.ComputeAndWriteToEnd(dataRisultantByte).ToString("X");
+            if (!Crc32Algorithm.IsValidWithCrcAtEnd(dataRisultantByte))
             {
-                byte[] dataToCheckByte = Encoding.UTF8.GetBytes((string)v);
-                byte[] dataRisultantByte = new byte[dataToCheckByte.Length + 4];
-                dataToCheckByte.CopyTo(dataRisultantByte, 0);
-                crc32 = Force.Crc32.Crc32Algorithm.ComputeAndWriteToEnd(dataRisultantByte).ToString("X");
-                if (!Crc32Algorithm.IsValidWithCrcAtEnd(dataRisultantByte))
-                {
-                    throw new InvalidOperationException("I dati sono stati manomessi");
-                }
-            }
-            catch(Exception e)
-            {
-                throw e;
+                throw new InvalidOperationException("I dati sono stati manomessi");
             }
             return crc32;
 
@@ -189,7 +181,7 @@ namespace DownloadFw
         public bool DownloadFile()
         {
             bool bRet = true;
-            object[] obj = null;
+            string[] urlAndName = null;
             webClient = webClient ?? new WebClient();
             RemoveMoreFileCyacd();
 
@@ -203,13 +195,13 @@ namespace DownloadFw
                 {
                     try
                     {
-                        obj = GetFileNameAndUrl(item.LinkUsb);
-                        if (!File.Exists(string.Format(@"{0}\{1}", download_path, (string)obj[1])))
+                        urlAndName = GetFileNameAndUrl(item.LinkUsb);
+                        if (!File.Exists(string.Format(@"{0}\{1}", download_path, urlAndName[1])))
                         {
-                            using (File.Create(string.Format(@"{0}\{1}", download_path, (string)obj[1])))
+                            using (File.Create(string.Format(@"{0}\{1}", download_path, urlAndName[1])))
                             {
                             }
-                            webClient.DownloadFile(string.Format(@"http://{0}", ((string)obj[0]).Replace("http://","")), string.Format(@"{0}\{1}", download_path, (string)obj[1]));
+                            webClient.DownloadFile(string.Format(@"http://{0}", urlAndName[0].Replace("http://","")), string.Format(@"{0}\{1}", download_path, urlAndName[1]));
                             webClient.Dispose();
                         }
                     }
@@ -227,7 +219,7 @@ namespace DownloadFw
 
         public bool DownloadFile(UInt16 type_port)
         {
-            object[] obj = null;
+            string[] urlAndName = null;
             webClient = webClient ?? new WebClient();
             switch (type_port)
             {
@@ -235,7 +227,7 @@ namespace DownloadFw
                     try 
                     {
                         link_usb = string.IsNullOrEmpty(link_usb) ? null : link_usb;
-                        obj = GetFileNameAndUrl(link_usb);
+                        urlAndName = GetFileNameAndUrl(link_usb);
                     }
                     catch(Exception) {
                         return false;
@@ -244,7 +236,7 @@ namespace DownloadFw
                 case RS_232:
                     try
                     {
-                        obj = GetFileNameAndUrl(link_rs232);
+                        urlAndName = GetFileNameAndUrl(link_rs232);
                     }
                     catch (Exception)
                     {
@@ -257,23 +249,23 @@ namespace DownloadFw
             }
             RemoveMoreFileCyacd();
             
-            if (!File.Exists(string.Format(@"{0}\{1}", download_path, (string)obj[1])))
+            if (!File.Exists(string.Format(@"{0}\{1}", download_path, urlAndName[1])))
             {
-                using (File.Create(string.Format(@"{0}\{1}", download_path, (string)obj[1])))
+                using (File.Create(string.Format(@"{0}\{1}", download_path, urlAndName[1])))
                 {
                 }
             }
-            webClient.DownloadFile(string.Format(@"http://{0}", ((string)obj[0]).Replace("http://", "")), string.Format(@"{0}\{1}", download_path, (string)obj[1]));
+            webClient.DownloadFile(string.Format(@"http://{0}", urlAndName[0].Replace("http://", "")), string.Format(@"{0}\{1}", download_path, urlAndName[1]));
             webClient.Dispose();
 
             return true;
         }
 
-        private object[] GetFileNameAndUrl(string link)
+        private string[] GetFileNameAndUrl(string link)
         {
             string[] split_url = link.Split('/');
 
-            return new object[] { link, split_url[(split_url.Length - 1)] };
+            return new string[] { link, split_url[split_url.Length - 1] };
         }
 
         public void SetDownloadPath(string download_path)
