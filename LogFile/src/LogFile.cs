@@ -22,7 +22,7 @@ namespace LogFile
         private static int FrequencyTime;
         private static List<Log> logs;
         private Thread timeout;
-        private Boolean nameNotDefined;
+        private Boolean dateInName;
 
         public LogFile()
         {
@@ -34,7 +34,7 @@ namespace LogFile
             // an hour.
             FrequencyTime = 3600;
             timeout = null;
-            nameNotDefined = false;
+            dateInName = false;
         }
 
         public LogFile(String path, String name, String extension, int f)
@@ -46,7 +46,7 @@ namespace LogFile
             // Counted down once per second, so f = 2 waits 2 seconds.
             FrequencyTime = f;
             timeout = null;
-            nameNotDefined = false;
+            dateInName = false;
         }
 
         public Boolean WriteLogFile(String message)
@@ -59,10 +59,10 @@ namespace LogFile
 
                 // The date suffix is added once per instance, so later calls keep the first day's
                 // name even after midnight.
-                NameFile = (!nameNotDefined)?NameFile+"_"+ today.ToString("ddMMyy"):NameFile;
-                nameNotDefined = true;
+                NameFile = (!dateInName)?NameFile+"_"+ today.ToString("ddMMyy"):NameFile;
+                dateInName = true;
 
-                using (StreamWriter sw = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile))
+                using (StreamWriter sw = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + Path + @"\" + NameFile + @"." + NameExtensionFile))
                 {
                     sw.Write("\r\n");
 
@@ -76,14 +76,14 @@ namespace LogFile
             }
             catch (FileNotFoundException)
             {
-                if (Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + @Path))
+                if (Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + Path))
                 {
-                    File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
+                    File.Create(AppDomain.CurrentDomain.BaseDirectory + Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                 }
                 else
                 {
-                    Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @Path);
-                    File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
+                    Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + Path);
+                    File.Create(AppDomain.CurrentDomain.BaseDirectory + Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                 }
 
                 // Retries once the file exists, with no cap on how often this can repeat.
@@ -95,14 +95,14 @@ namespace LogFile
                 // and reports false without writing.
                 try
                 {
-                    if (Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + @Path))
+                    if (Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + Path))
                     {
-                        File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
+                        File.Create(AppDomain.CurrentDomain.BaseDirectory + Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                     }
                     else
                     {
-                        Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @Path);
-                        File.Create(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
+                        Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + Path);
+                        File.Create(AppDomain.CurrentDomain.BaseDirectory + Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                     }
                 }
                 catch(Exception)
@@ -121,12 +121,12 @@ namespace LogFile
         {
             DateTime today = new DateTime(DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day);
 
-            NameFile = (!nameNotDefined) ? NameFile + "_" + today.ToString("ddMMyy") : NameFile;
-            nameNotDefined = true;
+            NameFile = (!dateInName) ? NameFile + "_" + today.ToString("ddMMyy") : NameFile;
+            dateInName = true;
                 List<String> contentLog = new List<String>();
             try
             {
-                using (StreamReader sr = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile))
+                using (StreamReader sr = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + Path + @"\" + NameFile + @"." + NameExtensionFile))
                 {
                     string line;
                     while ((line = sr.ReadLine()) != null)
@@ -143,13 +143,13 @@ namespace LogFile
         {
             DateTime today = new DateTime(DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day);
 
-            NameFile = (!nameNotDefined) ? NameFile + "_" + today.ToString("ddMMyy") : NameFile;
-            nameNotDefined = true;
+            NameFile = (!dateInName) ? NameFile + "_" + today.ToString("ddMMyy") : NameFile;
+            dateInName = true;
             Boolean flag = false;
             try
             {
                 // File.Delete does not throw for a missing file, so that case also returns true.
-                File.Delete(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile);
+                File.Delete(AppDomain.CurrentDomain.BaseDirectory + Path + @"\" + NameFile + @"." + NameExtensionFile);
                 flag = !flag;
             }
                 catch(Exception)
@@ -179,7 +179,7 @@ namespace LogFile
             }
             try
             {
-                using (StreamWriter sw = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile))
+                using (StreamWriter sw = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + Path + @"\" + NameFile + @"." + NameExtensionFile))
                 {
                     // Written entries are removed after the loop, because removing them while
                     // enumerating the list would throw.
@@ -214,7 +214,7 @@ namespace LogFile
                     Directory.CreateDirectory(Path);
                     File.Create(Path + @"\" + NameFile + @"." + NameExtensionFile).Close();
                 }
-                using (StreamWriter sw = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + @Path + @"\" + NameFile + @"." + NameExtensionFile))
+                using (StreamWriter sw = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + Path + @"\" + NameFile + @"." + NameExtensionFile))
                 {
                     sw.Write("\r\n");
 
