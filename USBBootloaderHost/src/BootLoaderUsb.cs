@@ -258,7 +258,7 @@ namespace USBBootloaderHost
             }
             // Removing the device switches to the plug-in prompt only during UPDATE with
             // waitReebot false.
-            if (statusSystem.Equals(3) && !waitReebot)
+            if (statusSystem.Equals(UPDATE) && !waitReebot)
             {
                 label1.Text = String.Format("Plugin the {0} cable.", usbVersion ? "USB" : "RS 232");
                 usb = usb ?? new UsbConnect();
@@ -307,18 +307,18 @@ namespace USBBootloaderHost
             }
             // In IDLE, finding the bootloader HID device moves the state to UPDATE. The UPDATE
             // check below then runs in the same call and starts programming.
-            if (statusSystem.Equals(0))
+            if (statusSystem.Equals(IDLE))
             {
                 StatusDevice();
                 if (statusRpm)
                 {
-                    statusSystem = 3;
+                    statusSystem = UPDATE;
                     waitReebot = false;
                     button1.Visible = false;
                     label1.Text = "Aggiornamento in corso";
                 }
             }
-            if (statusSystem.Equals(3) && !waitReebot)
+            if (statusSystem.Equals(UPDATE) && !waitReebot)
             {
                 idle2 = false;
                 UpdateRpm();
@@ -340,7 +340,7 @@ namespace USBBootloaderHost
             // at the end.
             if (statusSystem < 0)
             {
-                statusSystem = 3;
+                statusSystem = UPDATE;
             }
 
             if (statusSystem.Equals(IDLE))
@@ -371,7 +371,7 @@ namespace USBBootloaderHost
                         {
                             button1.Visible = false;
                             label1.Text = "Update in progress...";
-                            statusSystem = 3;
+                            statusSystem = UPDATE;
                             UpdateRpm();
                         }
                     }
@@ -449,7 +449,7 @@ namespace USBBootloaderHost
                 panelPage.Controls.Add(usb);
                 // Serial mode with a stored file goes to manual COM selection. Otherwise the state
                 // goes back to IDLE.
-                statusSystem = File.Exists(FileName) && !usbVersion ? MANUAL : 0;
+                statusSystem = File.Exists(FileName) && !usbVersion ? MANUAL : IDLE;
                 Application.DoEvents();
                 WindowForWait(5000); // timeout = 5s
             }
@@ -464,8 +464,8 @@ namespace USBBootloaderHost
                 Spgui.Top = 100;
                 Spgui.Left = 120;
                 panelPage.Controls.Add(Spgui);
-                // 2 is VERSION, so the next click takes the update branch.
-                statusSystem = 2;
+                // From VERSION the next click takes the update branch.
+                statusSystem = VERSION;
             }
             else
             {
@@ -1062,7 +1062,7 @@ namespace USBBootloaderHost
 
             if (debugMode)
             {
-                MessageBox.Show("statusSystem: " + (statusSystem.Equals(0) ? "IDLE" : statusSystem.Equals(1) ? "ID" : statusSystem.Equals(4) ? "END" : statusSystem.ToString()),"Debug Message");
+                MessageBox.Show("statusSystem: " + (statusSystem.Equals(IDLE) ? "IDLE" : statusSystem.Equals(ID) ? "ID" : statusSystem.Equals(END) ? "END" : statusSystem.ToString()),"Debug Message");
             }
 
             if(usbVersion)
@@ -1140,7 +1140,7 @@ namespace USBBootloaderHost
                 }
                 // The END state hands over to ThreadVersion.VersionUsb on its own thread and exits
                 // the application.
-                if (statusSystem.Equals(4))
+                if (statusSystem.Equals(END))
                 {
                     Thread t = new Thread(new ThreadStart(ThreadVersion.VersionUsb));
                     t.Start();
@@ -1148,7 +1148,7 @@ namespace USBBootloaderHost
                     return;
                 }
                 Cursor.Current = Default;
-            } while (statusSystem.Equals(0) || statusSystem.Equals(4) || statusSystem.Equals(5));
+            } while (statusSystem.Equals(IDLE) || statusSystem.Equals(END) || statusSystem.Equals(END_WINDOWS7));
         }
         #endregion Method LoopStates
 
