@@ -178,9 +178,9 @@ namespace USBBootloaderHost
             }
             catch(Exception e)
             {
-                LogFile.LogFile LogFile = new LogFile.LogFile("Log", "LogBl", "log", 1);
-                LogFile.WriteLogFile(e.Message);
-                LogFile.WriteLogFile(e.StackTrace);
+                LogFile.LogFile logFile = new LogFile.LogFile("Log", "LogBl", "log", 1);
+                logFile.WriteLogFile(e.Message);
+                logFile.WriteLogFile(e.StackTrace);
                 CloseMe();
             }
             label1.Text = "Connect the power cable and click \"NEXT\".";
@@ -471,7 +471,7 @@ namespace USBBootloaderHost
             {
                 button1.Visible = false;
 
-                label1.Text = string.Format("Update in progress...");
+                label1.Text = "Update in progress...";
                 if (!usbVersion)
                 {
                     Label l = new Label
@@ -698,7 +698,7 @@ namespace USBBootloaderHost
                         {
                             // PortName cannot be changed while a SerialPort is open, so it is set
                             // only when ConnectionStatus shows the port closed.
-                            serialPort.PortName = (rpm3.Com);
+                            serialPort.PortName = rpm3.Com;
                         }
                     }
                     else
@@ -724,7 +724,7 @@ namespace USBBootloaderHost
                         serialPort.BaudRate = 9600;
                         serialPort.DataBits = 8;
                         serialPort.StopBits = StopBits.One;
-                        serialPort.Parity = System.IO.Ports.Parity.None;
+                        serialPort.Parity = Parity.None;
                         serialPort.Handshake = Handshake.None;
                         comm_data_rs_232.OpenConnection =
                             new UARTBootloaderHost.Bootload_Utils_Rs_232.OpenConnection_USB
@@ -1497,8 +1497,6 @@ namespace USBBootloaderHost
                 // The bootloader HID device must be present before programming starts.
                 if (GetHidDevice())
                 {
-                    DateTime now1 = DateTime.Now;
-                    now1.ToString();
                     try
                     {
                         ret = (ReturnCodes)Bootloader_Utils.CyBtldr_Program(Chosen_File_Cyacd, bytes, typeLog, ref comm_data, Handler_CyBtldr_ProgressUpdate);
@@ -1509,10 +1507,8 @@ namespace USBBootloaderHost
                         // exception from the retry propagates to the caller.
                         ret = (ReturnCodes)Bootloader_Utils.CyBtldr_Program(Chosen_File_Cyacd, bytes, typeLog, ref comm_data, Handler_CyBtldr_ProgressUpdate);
                     }
-                    DateTime now = DateTime.Now;
                     if (ret == ReturnCodes.CYRET_SUCCESS)
                     {
-                        now.ToString();
                         clearPanel();
                         Label l = new Label {
                             Text = "Operation completed successfully",
@@ -1643,7 +1639,7 @@ namespace USBBootloaderHost
                     BootloaderHIDDevice.Outputs.DataBuf[i] = TmpBuffer[i - 1];
                 }
                 if (BootloaderHIDDevice.WriteOutput())
-                    return ((Int32)Bootloader_Utils.CYRET_SUCCESS);
+                    return Bootloader_Utils.CYRET_SUCCESS;
                 else
                     return ERR_WRITE;
             }
@@ -1705,7 +1701,7 @@ namespace USBBootloaderHost
                 // skips it.
                 Marshal.Copy(TmpBuffer, 1, buffer, Math.Min(size, TmpBuffer.Length));
                 if (success)
-                    st=((Int32)Bootloader_Utils.CYRET_SUCCESS);
+                    st=Bootloader_Utils.CYRET_SUCCESS;
                 else
                     st=ERR_READ;
             }
@@ -1762,16 +1758,8 @@ namespace USBBootloaderHost
                 {
                     try
                     {
-                        try
-                        {
-                            serialPort.Open();
-                        }
-                        catch (Exception)
-                        {
-                            throw;
-                        }
+                        serialPort.Open();
                         ConnectionStatus = true;
-
                     }
                     catch (Exception)
                     {
