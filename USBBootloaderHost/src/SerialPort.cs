@@ -84,11 +84,9 @@ namespace USBBootloaderHost
 
             if (EnterBootloaderCommand())
             {
-                // This pauses 50 ms (the value of GETFLASHSIZE) before and after the flash size
-                // request.
-                Thread.Sleep(GETFLASHSIZE);
+                Thread.Sleep(50);
                 GetFlashSizeCommand(0);
-                Thread.Sleep(GETFLASHSIZE);
+                Thread.Sleep(50);
 
                 // The update aborts before the file is read when endFlash − startFlash is not
                 // larger than numeroRigheEdit. The port is disconnected before the throw.
@@ -109,7 +107,7 @@ namespace USBBootloaderHost
                         fsSource.Close();
                         fsSource.Dispose();
                     }
-                    sector = (int)System.Math.Round((decimal)((fileLenght - 6) / 590));
+                    sector = (fileLenght - 6) / 590;
                     try
                     {
 
@@ -139,10 +137,9 @@ namespace USBBootloaderHost
                                 lngAux1 = Convert.ToInt64(strTempData, 16);
                                 lngAux2 = Convert.ToInt64(strTemp3, 16);
                                 lngRowLenght = (lngAux1 << 8) + lngAux2;
-                                // The integer division happens before the decimal cast, so
-                                // Math.Round has nothing left to round. A row length of 128 gives
-                                // 16, and a row length of 130 also gives 16.
-                                lngDataLenght = (Int64)(Math.Round((decimal)(lngRowLenght / 8), 0));
+                                // Integer division: a row length of 128 gives 16, and a row length
+                                // of 130 also gives 16.
+                                lngDataLenght = lngRowLenght / 8;
                                 strRowData = line.Substring(11, (Int32)lngRowLenght * 2);
                                 strTempData = line.Substring((Int32)(line.Length - 2), 2);
                                 checkSumType = Convert.ToInt64(strTempData, 16).ToString();
@@ -479,9 +476,9 @@ namespace USBBootloaderHost
             string jStr;
             long loopCounter5;
 
-            // Integer division again: 32 characters give 16 data bytes, and an odd character count
-            // drops the last character.
-            long lngDataLenght =(long) (Math.Round((decimal)(chunkData.Length / 2), 0));
+            // Integer division: 32 characters give 16 data bytes, and an odd character count drops
+            // the last character.
+            long lngDataLenght = chunkData.Length / 2;
             long length = lngDataLenght + 3;//la lunghezza dei dati + 3 byte come richiesto dal DOC
             if (Connected())
             {
@@ -596,7 +593,7 @@ namespace USBBootloaderHost
             long i, j, lngSumOfData, lngAux1;
             long loopCounter2;
             Byte[] packet;
-            long lngDataLenght = (Int64)(Math.Round((decimal)(chunkData.Length / 2), 0));
+            long lngDataLenght = chunkData.Length / 2;
             if (Connected())
             {
                 bootCommand = SENDDATA;
@@ -679,7 +676,7 @@ namespace USBBootloaderHost
                 // The high checksum byte is fixed at 0xFF. That equals the computed high byte only
                 // while the byte sum stays between 1 and 255. The sum here is 52 plus the array
                 // ID, so this holds for IDs up to 203.
-                packet[6] = Convert.ToByte('\x00ff');
+                packet[6] = 0xFF;
                 packet[7] = ETX;
                 for (j = 0; j < i; j++)
                 {
@@ -728,7 +725,7 @@ namespace USBBootloaderHost
                 packet[4] = Convert.ToByte(lngAux1 & 0xFF);
                 // The byte sum is always 57, so the computed checksum is 199 (0xC7) low and 0xFF
                 // high, which matches this fixed byte.
-                packet[5] = Convert.ToByte('\x00ff');
+                packet[5] = 0xFF;
                 packet[6] = ETX;
                 for (j = 0; j < i; j++)
                 {
