@@ -126,7 +126,7 @@ namespace Tests
             form = Open(true);
             Ui.Run(() => form.AggiornaFw());
             form.semaphore = false;
-            Assert.True(form.idle2);
+            Assert.True(form.deviceRefused);
             Assert.True(File.Exists(Ui.Stored));
             Assert.False(File.Exists(Path.Combine(Ui.Folder, "device-rows")));
             Assert.NotEqual("Update completed", Header(form));

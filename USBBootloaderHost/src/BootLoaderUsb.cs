@@ -77,11 +77,11 @@ namespace USBBootloaderHost
         public bool Cyacd_found = true;
         public bool statusRpm = false;
         public bool verUi = false;
-        public bool idle2 = false;
+        public bool deviceRefused = false;
         public bool waitReebot = true;
         public bool bootloaderStatus = false;
         public bool semaphore = true;
-        public bool semaphore2 = true;
+        public bool serialAttemptRunning = true;
         public bool debugMode = false;
         public bool showVersion = true;
         public bool manualCom = false;
@@ -147,7 +147,7 @@ namespace USBBootloaderHost
             KeyUp += SpecialKeys;
             load = new Load();
             timeOut = 0;
-            idle2 = false;
+            deviceRefused = false;
             waitReebot = true;
             Cursor.Current = WaitCursor;
             //Init status...
@@ -275,7 +275,7 @@ namespace USBBootloaderHost
                 do
                 {
                     Thread.Sleep(1000);
-                    if (!idle2)
+                    if (!deviceRefused)
                         break;
                     timeOut -= 1000;
                 } while (timeOut > 0);
@@ -320,7 +320,7 @@ namespace USBBootloaderHost
             }
             if (statusSystem.Equals(UPDATE) && !waitReebot)
             {
-                idle2 = false;
+                deviceRefused = false;
                 UpdateRpm();
             }
         }
@@ -377,13 +377,13 @@ namespace USBBootloaderHost
                     }
 
                 }
-                catch (Exception aa)
+                catch (Exception e)
                 {
                     // Failures whose message contains "not found", from LoopStates or
                     // SerialPortController, come here. The first file in Upgrade is moved to
                     // FileName and the state becomes VERSION. Any other exception shows the
                     // bootloader help instead.
-                    if (aa.Message.ToLower().Contains("not found"))
+                    if (e.Message.ToLower().Contains("not found"))
                     {
                         clearPanel();
                         #region Copy FW
@@ -653,7 +653,7 @@ namespace USBBootloaderHost
     ClientSize.Height / 2 - avv.Size.Height);
                     avv.Anchor = AnchorStyles.None;
                     Application.DoEvents();
-                    if (loader() && !idle2)
+                    if (loader() && !deviceRefused)
                     {
                         statusSystem = END;
                         waitReebot = true;
@@ -743,8 +743,8 @@ namespace USBBootloaderHost
                     }
                     label1.Text = "Update in progress...";
                     // The panel is built only before the first failure period counted by the
-                    // worker. Later retries only set semaphore2 again, which pauses that count
-                    // while the retry runs.
+                    // worker. Later retries only set serialAttemptRunning again, which pauses that
+                    // count while the retry runs.
                     if (numberProg < 1)
                     {
                         clearPanel();
@@ -759,22 +759,22 @@ namespace USBBootloaderHost
                     }
                     else
                     {
-                        semaphore2 = true;
+                        serialAttemptRunning = true;
                     }
                     UARTBootloaderHost.Bootload_Utils_Rs_232.CyBtldr_ProgressUpdate
                             progressUpdate = new UARTBootloaderHost.Bootload_Utils_Rs_232.CyBtldr_ProgressUpdate(ProgressUpdate);
                     // Serial programming runs on the UI thread and reports each row through
                     // ProgressUpdate, the same as the USB path.
-                    int _in = UARTBootloaderHost.Bootload_Utils_Rs_232.CyBtldr_Program(Chosen_File_Cyacd, ref comm_data_rs_232, progressUpdate);
+                    int result = UARTBootloaderHost.Bootload_Utils_Rs_232.CyBtldr_Program(Chosen_File_Cyacd, ref comm_data_rs_232, progressUpdate);
                     // OpenConnection, ReadData and WriteData return 0x2000 on a serial failure.
                     // Both failure branches close the port, start the watchdog worker if it is
                     // idle, and queue UpdateRpm again on the form's message loop, so the form still
                     // answers between attempts. The retries end when programming succeeds or the
                     // worker has counted its 10 periods and closes the wizard.
-                    if (_in.Equals(0x2000))
+                    if (result.Equals(0x2000))
                     {
                         //Open port Error NOT CONNECT RS232
-                        semaphore2 = false;
+                        serialAttemptRunning = false;
                         avv.label1.Text = "Plugin the cable USB.";
                         this.Refresh();
                         if(!backgroundWorker.IsBusy)
@@ -792,9 +792,9 @@ namespace USBBootloaderHost
                         if (numberProg < 10)
                             BeginInvoke(new MethodInvoker(() => UpdateRpm()));
                     }
-                    else if(!_in.Equals(0))
+                    else if(!result.Equals(0))
                     {
-                        semaphore2 = false;
+                        serialAttemptRunning = false;
                         if (!backgroundWorker.IsBusy)
                             backgroundWorker.RunWorkerAsync();
                         try
@@ -810,7 +810,7 @@ namespace USBBootloaderHost
                         if (numberProg < 10)
                             BeginInvoke(new MethodInvoker(() => UpdateRpm()));
                     }
-                    else if (!idle2)
+                    else if (!deviceRefused)
                     {
                         statusSystem = END;
                         waitReebot = true;
@@ -908,17 +908,17 @@ namespace USBBootloaderHost
             Cursor.Current = Default;
         }
 
-        private void backgroundWorker_DoWork_1(object sender, System.ComponentModel.DoWorkEventArgs e)
+        private void backgroundWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             if(numberProg < 10)
             {               
-                // While the state stays UPDATE, each 5 s period with semaphore2 false adds one to
-                // numberProg. After 10 such periods, at least 50 s of failure, the wizard closes.
-                // Periods with semaphore2 true are not counted, so numberProg measures failed time
-                // rather than total time.
+                // While the state stays UPDATE, each 5 s period with serialAttemptRunning false adds
+                // one to numberProg. After 10 such periods, at least 50 s of failure, the wizard
+                // closes. Periods with serialAttemptRunning true are not counted, so numberProg
+                // measures failed time rather than total time.
                 while (numberProg < 10 && statusSystem.Equals(UPDATE))
                 {
-                    numberProg = !semaphore2 ? numberProg + 1 : numberProg;
+                    numberProg = !serialAttemptRunning ? numberProg + 1 : numberProg;
                     Thread.Sleep(5000);
                 }
                 // Leaving UPDATE, for example to END after a success, ends the wait with no
@@ -1057,7 +1057,7 @@ namespace USBBootloaderHost
         private void LoopStates()
         {
             int progress = 0;
-            ushort slip = 200; // 200 ms intervallo ciclo di lettura
+            ushort pollInterval = 200; // 200 ms intervallo ciclo di lettura
             Label lbl = null;
 
             if (debugMode)
@@ -1120,8 +1120,8 @@ namespace USBBootloaderHost
                 };
                 lbl.Text = "Wait please...";
                 Application.DoEvents();
-                Thread.Sleep(slip);
-                progress += slip;
+                Thread.Sleep(pollInterval);
+                progress += pollInterval;
                 if(progress > 1000)
                 {
                     throw new Exception("Particle analyzer not found.");
@@ -1181,7 +1181,7 @@ namespace USBBootloaderHost
             Regex search = new Regex(vidPid, RegexOptions.IgnoreCase);
             Regex searchRpm3 = new Regex(vidPidRpm3, RegexOptions.IgnoreCase);
             RegistryKey key;
-            string stringa = string.Empty;
+            string portName = string.Empty;
             RegistryKey rk = Registry.LocalMachine;
             try
             {
@@ -1219,17 +1219,17 @@ namespace USBBootloaderHost
 
                     foreach (string z in parameter.GetSubKeyNames())
                     {
-                        stringa = (string)parameter.OpenSubKey(z).OpenSubKey("Device Parameters").GetValue("PortName");
+                        portName = (string)parameter.OpenSubKey(z).OpenSubKey("Device Parameters").GetValue("PortName");
                         if (debugMode)
                         {
-                            MessageBox.Show("Debug 938 BLU: " + stringa, "Debug", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            MessageBox.Show("Debug 938 BLU: " + portName, "Debug", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         }
                         try
                         {
                             int statusUsb;
                             IntPtr DatiStrumento;
 
-                            LibMctcNet.ConnettiStrumento(stringa, 9600, "1", "RPM", 1, 1000, 2000, out statusUsb, out DatiStrumento);
+                            LibMctcNet.ConnettiStrumento(portName, 9600, "1", "RPM", 1, 1000, 2000, out statusUsb, out DatiStrumento);
                             if (debugMode)
                             {
                                 MessageBox.Show(string.Format("Debug 946 BLU: statusUsb -> {0}",statusUsb), "Debug", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1246,7 +1246,7 @@ namespace USBBootloaderHost
                                 if (statusUsb > 0)
                                 {
                                     rpm3 = rpm3 ?? new Rpm3();
-                                    rpm3.Com = stringa;
+                                    rpm3.Com = portName;
                                     // The ten fields are read by index after a successful ID. Each
                                     // index is tied to one fixed property.
                                     for (int pos = 0; pos < 10; pos++)
@@ -1300,11 +1300,11 @@ namespace USBBootloaderHost
                                 }
                             }
                         }
-                        catch (Exception dd)
+                        catch (Exception e)
                         {
                             if (debugMode)
                             {
-                                MessageBox.Show("Debug 1042 BLU: " + dd.Message, "Debug - Error", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                MessageBox.Show("Debug 1042 BLU: " + e.Message, "Debug - Error", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             }
                         }
                     }
@@ -1359,8 +1359,8 @@ namespace USBBootloaderHost
                     RegistryKey key = parameter.OpenSubKey(k);
                     foreach (string z in key.GetSubKeyNames())
                     {
-                        RegistryKey ss = key.OpenSubKey(z).OpenSubKey("Device Parameters");
-                        virtualPort = ss == null ? null : (string)ss.GetValue("PortName");
+                        RegistryKey deviceParameters = key.OpenSubKey(z).OpenSubKey("Device Parameters");
+                        virtualPort = deviceParameters == null ? null : (string)deviceParameters.GetValue("PortName");
                         // An instance without PortName ends the scan of that device's remaining
                         // instances.
                         if (virtualPort == null)
@@ -1455,14 +1455,14 @@ namespace USBBootloaderHost
             Bootloader_Utils.CyBtldr_ProgressUpdate Handler_CyBtldr_ProgressUpdate;
 
             //SECURIES KEY
-            Int64 fin = Int64.Parse(secur, System.Globalization.NumberStyles.HexNumber);
+            Int64 keyValue = Int64.Parse(secur, System.Globalization.NumberStyles.HexNumber);
             // On little-endian Windows BitConverter gives the low byte first, so after the reverse
-            // below the array is big-endian: bytes[0] holds the top byte of fin and bytes[7] the
-            // lowest. A 12-digit hex secur fills only the low six bytes, so bytes[0] and bytes[1]
-            // come out zero.
-            Byte[] bytes = BitConverter.GetBytes(fin);
+            // below the array is big-endian: bytes[0] holds the top byte of keyValue and bytes[7]
+            // the lowest. A 12-digit hex secur fills only the low six bytes, so bytes[0] and
+            // bytes[1] come out zero.
+            Byte[] bytes = BitConverter.GetBytes(keyValue);
             Array.Reverse(bytes);
-            if (fin == 0)
+            if (keyValue == 0)
             {
                 bytes = null;
             }
@@ -1524,12 +1524,12 @@ namespace USBBootloaderHost
                     }
                     else if ((ReturnCodes.CYRET_ERR_DEVICE & ret) == ReturnCodes.CYRET_ERR_DEVICE)
                     {
-                        // Setting idle2 here makes UpdateRpm skip its completion steps, so the
-                        // firmware file is kept and no end page is shown. The countdown starts
+                        // Setting deviceRefused here makes UpdateRpm skip its completion steps, so
+                        // the firmware file is kept and no end page is shown. The countdown starts
                         // from 30000 ms.
-                        if (!idle2)
+                        if (!deviceRefused)
                         {
-                            idle2 = true;
+                            deviceRefused = true;
                             timeOut = 30000;
                             CountDownRpm(); //start countdown...
                             return false;
