@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using System.Runtime.InteropServices; // attiva accessi a codice unmanaged
 
 namespace USBBootloaderHost
@@ -6,7 +5,7 @@ namespace USBBootloaderHost
     public class DriverStatus
     // driver status detect installation driver process
     {
-        [DllImport("setupapi.dll", EntryPoint = "CMP_WaitNoPendingInstallEvents", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [DllImport("setupapi.dll", EntryPoint = "CMP_WaitNoPendingInstallEvents", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern uint pCMP_WaitNoPendingInstallEvents(uint TimeOut);
 
         public bool IsDeviceInstallInProgress()

@@ -42,10 +42,9 @@ namespace USBBootloaderHost
 
         public bool FlagWindows7On()
         {
-            object Tmp;
-            Tmp = regedit.GetValue("flagReboot");
-            if (Tmp != null)
-                return Tmp.ToString() == "1" ? true : false;
+            object value = regedit.GetValue("flagReboot");
+            if (value != null)
+                return value.ToString() == "1";
             return false;
         }
         private RegistryKey regedit;

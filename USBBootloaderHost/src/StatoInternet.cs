@@ -8,13 +8,13 @@ namespace USBBootloaderHost
     public class StatoInternet
     {
         private static Boolean StatoConnessioneNuova;
-        private static Boolean StatoConnesioneVecchia;
+        private static Boolean StatoConnessioneVecchia;
 
 
         public StatoInternet()
         {
             StatoConnessioneNuova = false;
-            StatoConnesioneVecchia = false;
+            StatoConnessioneVecchia = false;
 
             AvviaProcessoStatoConnessione();
         }
@@ -34,21 +34,21 @@ namespace USBBootloaderHost
                     {
                         // Old state is saved before the new one is written, here and in the catch,
                         // so consecutive results are compared.
-                        StatoConnesioneVecchia = StatoConnessioneNuova;
+                        StatoConnessioneVecchia = StatoConnessioneNuova;
                     }
 
                     StatoConnessioneNuova = true;
                 }
                 catch
                 {
-                    StatoConnesioneVecchia = StatoConnessioneNuova;
+                    StatoConnessioneVecchia = StatoConnessioneNuova;
                     StatoConnessioneNuova = false;
                 }
                 finally
                 {
                     // Only changes are raised; both flags start false, so a first success raises
                     // true and an early failure raises nothing.
-                    if (StatoConnessioneNuova != StatoConnesioneVecchia)
+                    if (StatoConnessioneNuova != StatoConnessioneVecchia)
                     {
                         StatoInternetEvento args = new StatoInternetEvento();
                         args.StatoConnessione = StatoConnessioneNuova;
